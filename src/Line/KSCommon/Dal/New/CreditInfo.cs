@@ -1,7 +1,5 @@
 using Microsoft.Practices.EnterpriseLibrary.Data; 
 using Torvoza.Kingshop.Commons; 
-using Torvoza.Kingshop.Dal;
-using Torvoza.Fgs.DAL.Map;  
  
 namespace Torvoza.Kingshop.NewDal 
 {
