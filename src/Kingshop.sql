@@ -11,3 +11,11 @@ CREATE TABLE Warehouse (Warehouse_No VARCHAR(50), Warehouse_Na NVARCHAR(100))
 CREATE TABLE RightWare (USERNO VARCHAR(50), Warehouse_No VARCHAR(50))
 CREATE TABLE RightWareEdit (USERNO VARCHAR(50), Warehouse_No VARCHAR(50))
 GO
+
+CREATE TABLE KS2_OrderGoodsRefundStatus (MappingID VARCHAR(50))
+CREATE TABLE KS2_OrderGoodsRefundStatusAdd (StatusID VARCHAR(50), PlatformID INT, MappingID VARCHAR(50))
+CREATE TABLE KS2_KeywordChange (KeyID INT, SystemKeyID INT, KeyType VARCHAR(50), PlatformID INT, KeyValue NVARCHAR(200))
+CREATE TABLE KS2_Options (KSCustomer_ID VARCHAR(50), [Key] VARCHAR(100), Data NVARCHAR(4000))
+CREATE TABLE KS2_RetailOrder (RetailOrderID VARCHAR(50), KSCustomer_ID VARCHAR(50), PlatformID INT)
+CREATE TABLE ChannelOptions (ChannelID VARCHAR(50), OptionType VARCHAR(20), Name VARCHAR(100), Data NVARCHAR(4000))
+GO
