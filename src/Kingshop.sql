@@ -19,3 +19,29 @@ CREATE TABLE KS2_Options (KSCustomer_ID VARCHAR(50), [Key] VARCHAR(100), Data NV
 CREATE TABLE KS2_RetailOrder (RetailOrderID VARCHAR(50), KSCustomer_ID VARCHAR(50), PlatformID INT)
 CREATE TABLE ChannelOptions (ChannelID VARCHAR(50), OptionType VARCHAR(20), Name VARCHAR(100), Data NVARCHAR(4000))
 GO
+
+CREATE TABLE Goods (Goods_No VARCHAR(50), SizeGroup VARCHAR(50))
+CREATE TABLE SizeGroupDetail (SizeGroup VARCHAR(50), SizeNo INT, Size VARCHAR(20))
+-- Stock of a place: a warehouse number or a shop's Customer_ID; quantities per size in S1..Sn
+CREATE TABLE Stock (StockID VARCHAR(50), Goods_No VARCHAR(50), ColorID VARCHAR(20), Long VARCHAR(20),
+    S1 INT, S2 INT, S3 INT, S4 INT, S5 INT, S6 INT)
+-- Size quantities per box; its S1..Sn columns are the sizes there are (Tool.GetSizeCount)
+CREATE TABLE BoxDetail (BoxNo VARCHAR(50), Goods_No VARCHAR(50),
+    S1 INT, S2 INT, S3 INT, S4 INT, S5 INT, S6 INT)
+CREATE TABLE KS2_RetailOrderGoods (RetailOrderID VARCHAR(50), Goods_No VARCHAR(50), ColorID VARCHAR(20), Size VARCHAR(20),
+    Long VARCHAR(20), Quantity INT, RefundStatus VARCHAR(50))
+GO
+
+-- A warehouse's stock of one goods, one row per colour and long, into the table named by @DataTable
+CREATE PROCEDURE p_GetUsableStock
+    @Warehouse_No VARCHAR(50),
+    @Goods_No VARCHAR(50),
+    @DataTable VARCHAR(100),
+    @SpID INT
+AS
+BEGIN
+    SELECT * INTO #UsableStock FROM Stock WHERE StockID=@Warehouse_No AND Goods_No=@Goods_No
+    EXEC('SELECT * INTO [' + @DataTable + '] FROM #UsableStock')
+    DROP TABLE #UsableStock
+END
+GO

@@ -1407,7 +1407,7 @@ namespace Torvoza.Kingshop.NewDal
                 System.Text.StringBuilder datasb = new System.Text.StringBuilder();
                 string tabName = DatabaseService.NewTempTableName();
                 datasb.Length = 0;
-                datasb.AppendLine(" SELECT A.* into " + tabName);
+                datasb.AppendLine(" SELECT DISTINCT A.* into " + tabName);
                 datasb.AppendLine(" FROM " + tmpTabel + " A ");
                 datasb.AppendLine("     LEFT JOIN " + orderTableName + " G ON A.Goods_No = G.Goods_No AND G.ColorID=A.ColorID AND A.Long=G.Long ");
 
