@@ -11,7 +11,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
     {
         public UsableStockTests()
         {
-            Execute("INSERT INTO Goods VALUES ('G1','SG'),('G2','SG')"
+            Execute("INSERT INTO Goods (Goods_No,SizeGroup) VALUES ('G1','SG'),('G2','SG')"
                 + " INSERT INTO SizeGroupDetail VALUES ('SG',1,'S'),('SG',2,'M'),('SG',3,'L')"
                 + " INSERT INTO Stock (StockID,Goods_No,ColorID,Long,S1,S2,S3) VALUES ('W1','G1','RED','',1,2,3),('W1','G1','BLUE','',4,5,6),"
                 + "('W1','G2','RED','',7,8,9),('C1','G1','RED','',10,20,30),('C1','G1','BLUE','',40,50,60),('C2','G1','RED','',100,200,300)"
