@@ -35,10 +35,7 @@ namespace SqlServerStandIn
             }
             if (command.CommandType != CommandType.StoredProcedure)
             {
-                foreach (TSqlBatch batch in Parse(command.CommandText).Batches)
-                {
-                    foreach (TSqlStatement statement in batch.Statements) Execute(statement);
-                }
+                RunScript(command.CommandText);
                 return;
             }
             Dictionary<string, object> result = Call(command.CommandText, variables);
@@ -49,6 +46,14 @@ namespace SqlServerStandIn
                 {
                     parameter.Value = value ?? DBNull.Value;
                 }
+            }
+        }
+
+        private void RunScript(string sql)
+        {
+            foreach (TSqlBatch batch in Parse(sql).Batches)
+            {
+                foreach (TSqlStatement statement in batch.Statements) Execute(statement);
             }
         }
 
@@ -115,10 +120,7 @@ namespace SqlServerStandIn
             variables = NewScope();
             try
             {
-                foreach (TSqlBatch batch in Parse(sql).Batches)
-                {
-                    foreach (TSqlStatement statement in batch.Statements) Execute(statement);
-                }
+                RunScript(sql);
             }
             finally
             {
