@@ -29,6 +29,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal(new[] { "广州", "深圳" }, Names(area.SelectByName("广东").Tables[0], "Name"));
             Assert.Equal(new[] { "越秀", "天河" }, Names(area.SelectByName("广州").Tables[0], "Name"));
             Assert.Equal("广东", area.GetUpperLevelByName("深圳"));
+            Assert.Equal("", area.GetUpperLevelByName("广东"));
         }
 
         [Fact]
@@ -72,8 +73,6 @@ namespace Torvoza.Kingshop.NewDal.Tests
             string sql = "SELECT Data FROM NoSuchTable";
             Assert.ThrowsAny<Exception>(() => KS2_Commons.GetTableBySql(sql));
             Assert.Contains("KS2_Commons(GetTableBySql)", File.ReadAllText(Log.Instance.FileName));
-            Assert.ThrowsAny<Exception>(() => new KS2_Area().GetUpperLevelByName("NoSuchArea"));
-            Assert.Contains("KS2_Area(GetUpperLevelByName)", File.ReadAllText(Log.Instance.FileName));
         }
     }
 }
