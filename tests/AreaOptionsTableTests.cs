@@ -25,6 +25,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
 
             DataSet cities = area.SelectByType(2);
             Assert.Equal("KS2_Area", cities.Tables[0].TableName);
+            Assert.Equal(new[] { "ID" }, cities.Tables[0].PrimaryKey.Select(c => c.ColumnName));
             Assert.Equal(new[] { "广州", "深圳" }, Names(cities.Tables[0], "Name"));
             Assert.Equal(new[] { "广州", "深圳" }, Names(area.SelectByName("广东").Tables[0], "Name"));
             Assert.Equal(new[] { "越秀", "天河" }, Names(area.SelectByName("广州").Tables[0], "Name"));

@@ -33,7 +33,7 @@ namespace Torvoza.Common.Dal
                 conn.Open();
                 cmd.Connection = conn;
                 DataSet ds = new DataSet();
-                using (DbDataReader reader = cmd.ExecuteReader())
+                using (DbDataReader reader = cmd.ExecuteReader(CommandBehavior.KeyInfo))
                 {
                     ds.Load(reader, LoadOption.OverwriteChanges, "Table");
                 }

@@ -93,16 +93,17 @@ namespace SqlServerStandIn
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            List<DataTable> tables = Run().Tables;
+            List<DataTable> tables = Run((behavior & CommandBehavior.KeyInfo) != 0).Tables;
             if (tables.Count == 0) tables.Add(new DataTable());
             return new DataTableReader(tables.ToArray());
         }
 
-        private TSqlEngine Run()
+        private TSqlEngine Run(bool keyInfo = false)
         {
             TSqlConnection connection = (TSqlConnection)Connection;
             if (connection == null || connection.Sqlite == null) throw new InvalidOperationException("The command needs an open connection.");
             TSqlEngine engine = new TSqlEngine(connection.Sqlite);
+            engine.KeyInfo = keyInfo;
             engine.Run(this);
             return engine;
         }

@@ -19,6 +19,8 @@ namespace SqlServerStandIn
     {
         public readonly List<DataTable> Tables = new List<DataTable>();
         public int RowsAffected;
+        /// <summary>CommandBehavior.KeyInfo: results carry their tables' primary keys, as SQL Server sends them only then.</summary>
+        public bool KeyInfo;
         private readonly SqliteConnection sqlite;
         private Dictionary<string, object> variables = NewScope();
 
@@ -195,7 +197,11 @@ namespace SqlServerStandIn
                     return;
                 }
                 DataTable table;
-                using (SqliteDataReader reader = command.ExecuteReader()) table = Load(reader);
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    table = Load(reader);
+                    if (KeyInfo) table.PrimaryKey = reader.GetSchemaTable().Rows.Cast<DataRow>().Where(r => true.Equals(r["IsKey"])).Select(r => table.Columns[(int)r["ColumnOrdinal"]]).ToArray();
+                }
                 QuerySpecification query = select.QueryExpression as QuerySpecification;
                 List<SelectSetVariable> targets = query == null ? new List<SelectSetVariable>() : query.SelectElements.OfType<SelectSetVariable>().ToList();
                 if (targets.Count == 0)
