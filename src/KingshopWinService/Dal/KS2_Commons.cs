@@ -583,9 +583,9 @@ namespace Torvoza.Kingshop.NewDal
                         //全部待发-当日 
                         decimal sortingAmount = 0m;
 
-                        CreditInfo readadyCredit = GetReadySortingAmountEx_MR(db, conn, sqlSb, paramStrCustomerID, new DateTime(1900, 1, 1), cusEndDate, false, accountCustomerID);
-                        readySortingAmount = readadyCredit.CurrentReadySortingAmount;
-                        sortingAmount = readadyCredit.ReadySortingAmount;
+                        CreditInfo readyCredit = GetReadySortingAmountEx_MR(db, conn, sqlSb, paramStrCustomerID, new DateTime(1900, 1, 1), cusEndDate, false, accountCustomerID);
+                        readySortingAmount = readyCredit.CurrentReadySortingAmount;
+                        sortingAmount = readyCredit.ReadySortingAmount;
 
                         CreditInfo currentReadyCredit = GetReadySortingAmountEx_MR(db, conn, sqlSb, paramStrCustomerID, new DateTime(1900, 1, 1), cusEndDate, true, accountCustomerID);
                         currentReadySortingAmount = currentReadyCredit.CurrentReadySortingAmount;
@@ -878,8 +878,8 @@ namespace Torvoza.Kingshop.NewDal
 
         private static decimal GetReadyPreReceiveBoxToCustAmount(Database db, DbConnection conn, StringBuilder sb, string tbCustomer)
         {
-            int filedCount = Tool.GetSizeCount();
-            string sizeAddField = SizeField.GetSizeAddField(filedCount, "");
+            int sizeCount = Tool.GetSizeCount();
+            string sizeAddField = SizeField.GetSizeAddField(sizeCount, "");
 
             sb.Clear();
 
@@ -1102,8 +1102,8 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine("   AND EXISTS( SELECT 1 FROM [" + customerTableName + "] WHERE A.Customer_ID = Customer_ID )");
             sb.AppendLine("   AND NOT EXISTS(SELECT 1 FROM Delivery d WHERE d.Type IN (1,2) AND a.SortingID=d.SortingID)");
 
-            string accoount_Customer_ID = GetAccountCustomer2(customer_ID);
-            if (!string.IsNullOrWhiteSpace(accoount_Customer_ID) && !string.IsNullOrEmpty(accoount_Customer_ID))
+            string customerAccount_ID = GetAccountCustomer2(customer_ID);
+            if (!string.IsNullOrWhiteSpace(customerAccount_ID) && !string.IsNullOrEmpty(customerAccount_ID))
                 sb.AppendLine("   AND (ct.AccountCustomer_ID <> w.AccountCustomer_ID)");
 
             sb.AppendLine(futuresFilter);
@@ -1285,11 +1285,11 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public static string GetCustomerTableByAccount(Database db, DbConnection conn, string accountCustomer_ID)
         {
-            string hcCustomerName = DatabaseService.NewTempTableName();
+            string customerTableName = DatabaseService.NewTempTableName();
 
 
             //得到客户账套中的数据
-            string sql = String.Format("SELECT Customer_ID INTO [{0}] FROM Customer WHERE AccountCustomer_ID=@AccountCustomer_ID OR Customer_ID=@AccountCustomer_ID", hcCustomerName);
+            string sql = String.Format("SELECT Customer_ID INTO [{0}] FROM Customer WHERE AccountCustomer_ID=@AccountCustomer_ID OR Customer_ID=@AccountCustomer_ID", customerTableName);
             using (DbCommand cmd = db.GetSqlStringCommand(sql))
             {
                 cmd.Connection = conn;
@@ -1297,7 +1297,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 cmd.ExecuteNonQuery();
 
-                return hcCustomerName;
+                return customerTableName;
             }
         }
         #endregion
@@ -1374,7 +1374,7 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns>The customer usable stock.</returns>
         public static DataSet GetCustomerUsableStock(string customer_id, DataSet retailOrder, DataSet customerTable)
         {
-            DataSet DtRe = null;
+            DataSet usableStock = null;
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
             {
@@ -1383,7 +1383,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 DataTable orderTable = retailOrder.Tables[0];
                 string orderTableName = DatabaseService.NewTempTableName();
-                string orderTableName2 = DatabaseService.DataTableToSqlTmpTable(db, conn, orderTable);
+                string retailOrderTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, orderTable);
 
                 string customerTableName = null;
                 if (customerTable != null && customerTable.Tables.Count > 0)
@@ -1391,7 +1391,7 @@ namespace Torvoza.Kingshop.NewDal
                     customerTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, customerTable.Tables[0]);
                 }
 
-                string strSql = "select A.Goods_No,A.ColorID,A.Size,A.Long,A.Quantity into " + orderTableName + " from KS2_RetailOrderGoods A INNER JOIN " + orderTableName2 + " C ON A.RetailOrderID=C.RetailOrderID";
+                string strSql = "select A.Goods_No,A.ColorID,A.Size,A.Long,A.Quantity into " + orderTableName + " from KS2_RetailOrderGoods A INNER JOIN " + retailOrderTableName + " C ON A.RetailOrderID=C.RetailOrderID";
                 strSql += " INNER JOIN KS2_RetailOrder B ON A.RetailOrderID = B.RetailOrderID ";
                 strSql += " LEFT JOIN KS2_Options D ON B.KSCustomer_ID = D.KSCustomer_ID AND D.[KEY] = 'KS2_RefundGoodsCanSorting' ";
                 strSql += " WHERE (ISNULL(A.RefundStatus,'') <> 'SUCCESS' AND (ISNULL(A.RefundStatus,'') <> 'WAIT_SELLER_AGREE' OR ISNULL(D.DATA, 0) = 1) ";
@@ -1402,13 +1402,13 @@ namespace Torvoza.Kingshop.NewDal
                 dc.ExecuteNonQuery();
 
 
-                string tmpTabel = Torvoza.Fgs.DAL.Stock.GetCustomerUsableStock(db, conn, customer_id, customerTableName, string.Empty, orderTableName, string.Empty, string.Empty);
+                string stockTableName = Torvoza.Fgs.DAL.Stock.GetCustomerUsableStock(db, conn, customer_id, customerTableName, string.Empty, orderTableName, string.Empty, string.Empty);
 
                 System.Text.StringBuilder datasb = new System.Text.StringBuilder();
                 string tabName = DatabaseService.NewTempTableName();
                 datasb.Length = 0;
                 datasb.AppendLine(" SELECT DISTINCT A.* into " + tabName);
-                datasb.AppendLine(" FROM " + tmpTabel + " A ");
+                datasb.AppendLine(" FROM " + stockTableName + " A ");
                 datasb.AppendLine("     LEFT JOIN " + orderTableName + " G ON A.Goods_No = G.Goods_No AND G.ColorID=A.ColorID AND A.Long=G.Long ");
 
                 dc = db.GetSqlStringCommand(datasb.ToString());
@@ -1421,10 +1421,10 @@ namespace Torvoza.Kingshop.NewDal
 
                 dc = db.GetSqlStringCommand(" select B.*,A.Quantity PuQuantity from  " + orderTableName + " A LEFT JOIN  " + colTabName + " B ON (A.Goods_No=B.Goods_No AND A.ColorID=B.ColorID AND A.Long=B.Long AND A.Size=B.Size)");
                 dc.Connection = conn;
-                DtRe = db.ExecuteDataSet(dc);
+                usableStock = db.ExecuteDataSet(dc);
 
             }
-            return DtRe;
+            return usableStock;
         }
         /// <summary>
         /// 执行查询sql
