@@ -87,9 +87,7 @@ namespace Torvoza.Kingshop.NewDal
                 using (dbCmd = db.GetSqlStringCommand(str.ToString()))
                 {
                     db.AddInParameter(dbCmd, "Name", System.Data.DbType.AnsiString, name);
-                    string result = ConvertService.ConvertToString(db.ExecuteScalar(dbCmd)).Trim();
-
-                    return result;
+                    return ConvertService.ConvertToString(db.ExecuteScalar(dbCmd)).Trim();
                 }
             }
             catch (Exception ex)

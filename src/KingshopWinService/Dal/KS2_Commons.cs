@@ -430,15 +430,14 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, RetailOrderID);
                     db.AddInParameter(cmd, "Key", DbType.AnsiString, Key);
-                    string result = ConvertService.ConvertToString(db.ExecuteScalar(cmd));
-                    return result;
+                    return ConvertService.ConvertToString(db.ExecuteScalar(cmd));
                 }
             }
             catch (Exception ex)
             {
                 if (GlobalStaticVariable.LogIdentity == LogIdentityEnums.AdminIdentity)
                 {
-                    Log.Instance.SaveLog("KS2_Commons(GetKSCustomerOptions)", ex, sb.ToString()); ;
+                    Log.Instance.SaveLog("KS2_Commons(GetKSCustomerOptions)", ex, sb.ToString());
                 }
                 else
                 {
@@ -607,12 +606,11 @@ namespace Torvoza.Kingshop.NewDal
                         decimal CreditShortAmount = 0m;
                         //可用合计授信额度
                         decimal creditTotal = 0m;
-                        decimal creditTotal2 = 0m;
                         //信用余额
                         decimal balance = 0;
 
                         //授信额度
-                        CreditAmount = (decimal)GetCreditAmountByCustomer_MR(db, conn, accountCustomerID);
+                        CreditAmount = GetCreditAmountByCustomer_MR(db, conn, accountCustomerID);
                         CreditShortAmount = GetCreditShortAmountByCustomer(db, conn, accountCustomerID);
                         creditTotal = CreditAmount + CreditShortAmount;
 
@@ -620,8 +618,6 @@ namespace Torvoza.Kingshop.NewDal
                         decimal subScriptionAmount = GetSubScriptionAmount(db, conn, sqlSb, accountCustomerTableName, lastDate, cusEndDate);
                         decimal subScriptionCFAmount = GetSubScriptionCFAmount(db, conn, sqlSb, accountCustomerTableName, lastDate, cusEndDate);
                         decimal usableSubScriptionAmount = subScriptionAmount - subScriptionCFAmount;
-
-                        decimal excessTurnover = 0;
 
                         decimal currentCreditBalance = 0m;
                         decimal currentCreditBalance2 = 0m;
@@ -631,7 +627,6 @@ namespace Torvoza.Kingshop.NewDal
                         currentCreditBalance = creditTotal - (currentAmount - paramOrderAmount);
                         currentCreditBalance2 = creditTotal - (lastBalance + happenAmount + paramOrderAmount + readySortingAmount - (paymentAmount + currentPaymentAmount));
 
-                        decimal currentSubScriptionBalance = 0m;
                         decimal exceededSubScriptionAmount = 0m;
 
                         if (Math.Round(currentReadySortingAmount * OutAmountJZB, 2, MidpointRounding.AwayFromZero) > Math.Round(usableSubScriptionAmount, 2, MidpointRounding.AwayFromZero))
@@ -906,8 +901,7 @@ namespace Torvoza.Kingshop.NewDal
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;
-                decimal amount = ConvertService.ConvertToDecimal(Tool.ExecuteScalarForLog(cmd));
-                return amount;
+                return ConvertService.ConvertToDecimal(Tool.ExecuteScalarForLog(cmd));
             }
         }
 
@@ -917,7 +911,6 @@ namespace Torvoza.Kingshop.NewDal
         {
             deCurrentReadySortingAmount = 0;
             deReadySortingAmount = 0;
-            string tbCustomerName = tbCustomer;
             string tmpTableName = DatabaseService.NewTempTableName();
 
             sb.Clear();
@@ -943,12 +936,12 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine("        Quantity, ISNULL(UnitPrice,0) * ISNULL(Quantity,0) AS Amount ");
             sb.AppendLine(" FROM Sorting A INNER JOIN SortingGoods B ON A.SortingID=B.SortingID");
             sb.AppendLine(" WHERE ISNULL(Flag,0)=0 " + typefilter);//常规批发出货单
-            sb.AppendLine("    AND EXISTS( SELECT Customer_ID FROM [" + tbCustomerName + "] WHERE Customer_ID = A.Customer_ID)");
+            sb.AppendLine("    AND EXISTS( SELECT Customer_ID FROM [" + tbCustomer + "] WHERE Customer_ID = A.Customer_ID)");
             sb.AppendLine("    AND Sorting_Date>@SaveDate");
             sb.AppendLine("    AND Sorting_Date<=@EndDate");
             sb.AppendLine("    AND A.SortingID NOT IN ");//还未产生配货单的出库单
             sb.AppendLine("      ( SELECT A.SortingID ");
-            sb.AppendLine("        FROM Delivery A INNER JOIN [" + tbCustomerName + "] B ON A.Customer_ID = B.Customer_ID");
+            sb.AppendLine("        FROM Delivery A INNER JOIN [" + tbCustomer + "] B ON A.Customer_ID = B.Customer_ID");
             sb.AppendLine("        WHERE A.Type IN (1,2) ");
             sb.AppendLine("          AND NOT A.SortingID IS NULL)");
 
@@ -978,7 +971,7 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine(" AND ISNULL(Posted,0)=0");
             }
             sb.AppendLine("     " + typefilter.Replace("Type" ,"mode"));
-            sb.AppendLine("   AND EXISTS( SELECT Customer_ID FROM [" + tbCustomerName + "] WHERE Customer_ID = A.Customer_ID)");
+            sb.AppendLine("   AND EXISTS( SELECT Customer_ID FROM [" + tbCustomer + "] WHERE Customer_ID = A.Customer_ID)");
             sb.AppendLine("   AND Delivery_Date>@SaveDate");
             sb.AppendLine("   AND Delivery_Date<=@EndDate");
 
@@ -1000,13 +993,13 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine("        ISNULL(Quantity,0) AS Quantity, ISNULL(LoadInPrice,0) * ISNULL(Quantity,0) AS Amount ");
             sb.AppendLine(" FROM ShopApplyout A INNER JOIN ShopApplyoutGoods B ON A.ShopApplyoutID=B.ShopApplyoutID");
             sb.AppendLine(" WHERE ISNULL(Flag,0)=0 ");//常规外调单
-            sb.AppendLine("    AND NOT EXISTS( SELECT Customer_ID FROM [" + tbCustomerName + "] WHERE Customer_ID = A.ToutShop)");
-            sb.AppendLine("    AND EXISTS( SELECT Customer_ID FROM [" + tbCustomerName + "] WHERE Customer_ID = A.TInShop)");
+            sb.AppendLine("    AND NOT EXISTS( SELECT Customer_ID FROM [" + tbCustomer + "] WHERE Customer_ID = A.ToutShop)");
+            sb.AppendLine("    AND EXISTS( SELECT Customer_ID FROM [" + tbCustomer + "] WHERE Customer_ID = A.TInShop)");
             sb.AppendLine("    AND A.Esti_Date>@SaveDate");
             sb.AppendLine("    AND A.Esti_Date<=@EndDate");
             sb.AppendLine("    AND A.ShopApplyoutID NOT IN ");//还未产生入库单的外调单
             sb.AppendLine("      ( SELECT A.ShopApplyoutID ");
-            sb.AppendLine("        FROM ShopTOut A INNER JOIN [" + tbCustomerName + "] B ON A.TInShop = B.Customer_ID");
+            sb.AppendLine("        FROM ShopTOut A INNER JOIN [" + tbCustomer + "] B ON A.TInShop = B.Customer_ID");
             sb.AppendLine("        WHERE NOT A.ShopApplyoutID IS NULL)");
             sb.AppendLine("    "+typefilter.Replace("Type","LoadInMode"));
 
@@ -1025,8 +1018,8 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine(" SELECT 0 AS StatusID, ISNULL(Quantity,0) AS Quantity, ISNULL(InPrice,0) * ISNULL(Quantity,0) AS Amount");
             sb.AppendLine(" FROM ShopTOut A INNER JOIN ShopTOutGoods B ON A.ShopTOutID = B.ShopTOutID");
             sb.AppendLine(" WHERE ISNULL(Posted,0)=0 ");
-            sb.AppendLine("   AND NOT EXISTS( SELECT Customer_ID FROM [" + tbCustomerName + "] WHERE Customer_ID = A.ToutShop)");
-            sb.AppendLine("   AND EXISTS( SELECT Customer_ID FROM [" + tbCustomerName + "] WHERE Customer_ID = A.TInShop)");
+            sb.AppendLine("   AND NOT EXISTS( SELECT Customer_ID FROM [" + tbCustomer + "] WHERE Customer_ID = A.ToutShop)");
+            sb.AppendLine("   AND EXISTS( SELECT Customer_ID FROM [" + tbCustomer + "] WHERE Customer_ID = A.TInShop)");
             sb.AppendLine("   AND TOut_Date > @SaveDate");
             sb.AppendLine("   AND TOut_Date <= @EndDate");
 
@@ -1207,8 +1200,7 @@ namespace Torvoza.Kingshop.NewDal
                 db.AddInParameter(cmd, "EndDate", DbType.Date, deEndDate);
                 db.AddInParameter(cmd, "IsZaiTu", DbType.Int16, isZaiTu ? 0 : 1);
 
-                decimal paymentAmount = ConvertService.ConvertToDecimal(Tool.ExecuteScalarForLog(cmd));
-                return paymentAmount;
+                return ConvertService.ConvertToDecimal(Tool.ExecuteScalarForLog(cmd));
             }
         }
 
@@ -1237,8 +1229,7 @@ namespace Torvoza.Kingshop.NewDal
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
             {
                 cmd.Connection = conn;
-                decimal amount = ConvertService.ConvertToDecimal(Tool.ExecuteScalarForLog(cmd));
-                return amount;
+                return ConvertService.ConvertToDecimal(Tool.ExecuteScalarForLog(cmd));
             }
         }
 
@@ -1272,8 +1263,7 @@ namespace Torvoza.Kingshop.NewDal
             string q = String.Format("SELECT SUM(ReceiveType*Amount) FROM [{0}]", dataTable);
             DbCommand cmd2 = db.GetSqlStringCommand(q);
             cmd2.Connection = conn;
-            decimal dt = ConvertService.ConvertToDecimal(cmd2.ExecuteScalar());
-            return dt;
+            return ConvertService.ConvertToDecimal(cmd2.ExecuteScalar());
         }
 
         /// <summary>
@@ -1349,8 +1339,7 @@ namespace Torvoza.Kingshop.NewDal
             using (DbCommand cmd = db.GetSqlStringCommand(strSQL))
             {
                 db.AddInParameter(cmd, "Customer_Id", DbType.AnsiString, customerId);
-                string val = ConvertService.ConvertToString(db.ExecuteScalar(cmd));
-                return val.Trim();
+                return ConvertService.ConvertToString(db.ExecuteScalar(cmd)).Trim();
             }
         }
 
@@ -1361,8 +1350,7 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public static bool IsVersion30()
         {
-            bool result = !Torvoza.Fgs.DAL.Generic.ExistColumn("Accounting", "AccountingID");
-            return result;
+            return !Torvoza.Fgs.DAL.Generic.ExistColumn("Accounting", "AccountingID");
         }
 
         /// <summary>
@@ -1437,8 +1425,7 @@ namespace Torvoza.Kingshop.NewDal
             {
                 using (DbCommand cmd = db.GetSqlStringCommand(sql))
                 {
-                    DataSet ds = db.ExecuteDataSet(cmd);
-                    return ds;
+                    return db.ExecuteDataSet(cmd);
                 }
             }
             catch (Exception ex)
@@ -1533,15 +1520,14 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "@KeyValue", DbType.AnsiString, keyValue);
                     db.AddInParameter(cmd, "@KeyType", DbType.AnsiString, keyType);
                     db.AddInParameter(cmd, "@PlatformID", DbType.AnsiString, PlatformID);
-                    string rs = db.ExecuteScalar(cmd)?.ToString() ?? keyValue;
-                    return rs;
+                    return db.ExecuteScalar(cmd)?.ToString() ?? keyValue;
                 }
             }
             catch (Exception ex)
             {
                 if (GlobalStaticVariable.LogIdentity == LogIdentityEnums.AdminIdentity)
                 {
-                    Log.Instance.SaveLog("KS2_Commons(GetKeyChangeSystemValue)", ex, sb.ToString()); ;
+                    Log.Instance.SaveLog("KS2_Commons(GetKeyChangeSystemValue)", ex, sb.ToString());
                 }
                 else {
                     throw new Kingshop.Commons.SqlMsgException(ex, sb.ToString());
