@@ -955,7 +955,7 @@ namespace Torvoza.Kingshop.NewDal
 
             #endregion
 
-            #region 未出库的货货的数量与金额
+            #region 未出库的货品的数量与金额
 
             sb.Clear();
             sb.AppendLine(" INSERT INTO [" + tmpTableName + "](StatusID,Quantity,Amount)");
@@ -1012,7 +1012,7 @@ namespace Torvoza.Kingshop.NewDal
             }
             #endregion
 
-            #region 未产生外调入库单的外调货品数量与金额与金额
+            #region 未产生外调入库单的外调货品数量与金额
             sb.Clear();
             sb.AppendLine(" INSERT INTO [" + tmpTableName + "](StatusID,Quantity,Amount)");
             sb.AppendLine(" SELECT 0 AS StatusID, ISNULL(Quantity,0) AS Quantity, ISNULL(InPrice,0) * ISNULL(Quantity,0) AS Amount");
